@@ -308,7 +308,7 @@ public sealed class FlightCamera
     public void SetFoV(float fov) => mainCamera.fieldOfView = fov;
 }
 
-public enum ControlTypes : ulong { ALLBUTCAMERAS = ulong.MaxValue - 1 }
+public enum ControlTypes : ulong { ALLBUTCAMERAS }
 
 public static class InputLockManager
 {

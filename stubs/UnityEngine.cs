@@ -11,7 +11,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None, HideAndDontSave = 61 }
+    public enum HideFlags { HideAndDontSave = 61 }
     public enum KeyCode { C, Home, End, PageUp, PageDown, RightAlt }
     public enum TextureFormat { RGBA32 }
     public enum TextureWrapMode { Repeat }
