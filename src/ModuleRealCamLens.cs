@@ -25,18 +25,25 @@ namespace RealCam
             // the lists afterwards.
             loaded = true;
 
+            // Saved camera types are kept in PluginData/User, which the game database skips, so their
+            // files are read here, after the game's config.
+            var user = System.IO.Directory.Exists(UserDir)
+                ? System.IO.Directory.GetFiles(UserDir, "*.cfg").Select(ConfigNode.Load).Where(f => f != null).ToList()
+                : new List<ConfigNode>();
+            ConfigNode[] Nodes(string name) => GameDatabase.Instance.GetConfigNodes(name).Concat(user.SelectMany(f => f.GetNodes(name))).ToArray();
+
             // The built-in neutral entry goes first, and config entries with its name are filtered
             // out, so it always stays at index 0 and can't be overridden. A config node with no
             // name also ends up with this name and is dropped.
             Lenses = Dedupe(new[] { new Lens { Name = "None", Neutral = true } }
-                .Concat(GameDatabase.Instance.GetConfigNodes("REALCAM_LENS").Select(Lens.FromNode)
-                                                                            .Where(l => l.Name != "None")), l => l.Name);
+                .Concat(Nodes("REALCAM_LENS").Select(Lens.FromNode)
+                                             .Where(l => l.Name != "None")), l => l.Name);
             Looks = Dedupe(new[] { new Look { Name = "Default", Neutral = true } }
-                .Concat(GameDatabase.Instance.GetConfigNodes("REALCAM_LOOK").Select(Look.FromNode)
-                                                                            .Where(l => l.Name != "Default")), l => l.Name);
+                .Concat(Nodes("REALCAM_LOOK").Select(Look.FromNode)
+                                             .Where(l => l.Name != "Default")), l => l.Name);
             CameraTypes = Dedupe(new[] { new CameraType("Manual", "None", "Default") }
-                .Concat(GameDatabase.Instance.GetConfigNodes("REALCAM_CAMERA").Select(CameraType.FromNode)
-                                                                              .Where(t => t.Name != "Manual")), t => t.Name);
+                .Concat(Nodes("REALCAM_CAMERA").Select(CameraType.FromNode)
+                                               .Where(t => t.Name != "Manual")), t => t.Name);
 
             LoadBindings();
         }

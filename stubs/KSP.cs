@@ -149,13 +149,14 @@ public sealed class GameDatabase
     public static readonly GameDatabase Instance = new GameDatabase();
     readonly List<ConfigNode> files = new List<ConfigNode>();
 
-    /// <summary>Host: reads every .cfg at any depth under GameData, in path order.</summary>
+    /// <summary>Host: reads every .cfg at any depth under GameData, in path order, but skips PluginData folders as the game does.</summary>
     public void Load()
     {
         files.Clear();
-        foreach (string path in Directory.GetFiles(Path.Combine(KSPUtil.ApplicationRootPath, "GameData"), "*.cfg",
-                     SearchOption.AllDirectories).OrderBy(p => p, StringComparer.Ordinal))
-            files.Add(ConfigNode.Load(path));
+        string gameData = Path.Combine(KSPUtil.ApplicationRootPath, "GameData");
+        foreach (string path in Directory.GetFiles(gameData, "*.cfg", SearchOption.AllDirectories).OrderBy(p => p, StringComparer.Ordinal))
+            if (!path.Substring(gameData.Length).Split(Path.DirectorySeparatorChar).Contains("PluginData"))
+                files.Add(ConfigNode.Load(path));
     }
 
     /// <summary>The top-level nodes of that name from every file.</summary>

@@ -1,3 +1,4 @@
+using System.Reflection;
 using RealCam;
 using UnityEngine;
 using Xunit;
@@ -73,6 +74,14 @@ public class LibraryTests
         Assert.Equal(30f, Library.FindLens("Dock Cam").Distortion);
         Assert.Equal(("Dock Cam", "Dock Cam", "Dock Cam"), (module.cameraType, module.lensName, Game.Core.Lens.Name));
         Assert.Contains("Dock Cam", ((UI_ChooseOption)module.Fields["cameraType"].uiControlFlight).options);
+
+        // The game restarts: Library loads once per process, so it is told to load again.
+        typeof(Library).GetField("loaded", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+        GameDatabase.Instance.Load();
+        Library.EnsureLoaded();
+        Assert.Equal(("Dock Cam", "Dock Cam"), (Library.FindType("Dock Cam").LensName, Library.FindType("Dock Cam").LookName));
+        Assert.Equal(30f, Library.FindLens("Dock Cam").Distortion);
+        Assert.NotNull(Library.FindLook("Dock Cam"));
     }
 
     [Fact]
