@@ -262,11 +262,11 @@ namespace RealCam
             }
             // The adapted luminance, clamped to 2^(EV - 3) over the EV range; the gain then brings it
             // to mid grey, within MinGain..MaxGain.
-            float gEv = Mathf.Clamp(adaptedLum, Mathf.Pow(2f, Mathf.Min(MinEv, MaxEv) - 3f),
-                                    Mathf.Pow(2f, Mathf.Max(MinEv, MaxEv) - 3f));
-            // The 0.5 matches TargetLum. Example: Exposure 1 and adapted luminance 0.25 give gain
-            // 2. With MinEv 0 a luminance of 0.05 is raised to 0.125, giving 4, the MaxGain limit.
-            return Mathf.Clamp(Exposure * 0.5f / Mathf.Max(gEv, 0.0001f), MinGain, MaxGain);
+            float clampedLum = Mathf.Clamp(adaptedLum, Mathf.Pow(2f, Mathf.Min(MinEv, MaxEv) - 3f),
+                                           Mathf.Pow(2f, Mathf.Max(MinEv, MaxEv) - 3f));
+            // Example: Exposure 1 and adapted luminance 0.25 give gain 2. With MinEv 0 a
+            // luminance of 0.05 is raised to 0.125, giving 4, the MaxGain limit.
+            return Mathf.Clamp(Exposure * TargetLum / Mathf.Max(clampedLum, 0.0001f), MinGain, MaxGain);
         }
 
         readonly struct DistortParams
@@ -283,8 +283,7 @@ namespace RealCam
                 active = Mathf.Abs(intensity) > 0.01f;
                 // 1.6 degrees per unit of magnitude, capped at 160: tan(theta/2) diverges at 180.
                 float v = 1.6f * Mathf.Max(Mathf.Abs(intensity), 1f);
-                const float deg2rad = 0.017453292f;
-                float angle = deg2rad * Mathf.Min(160f, v);
+                float angle = Mathf.Deg2Rad * Mathf.Min(160f, v);
                 sigma = 2f * Mathf.Tan(angle * 0.5f);
                 barrel = intensity >= 0f;
                 // Pincushion keeps the reciprocal of the angle; 80 degrees gives theta ≈ 0.716.
