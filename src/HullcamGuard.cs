@@ -116,7 +116,7 @@ namespace RealCam
             List<MuMechModuleHullCamera> cams = MuMechModuleHullCamera.sCameras;
             // Unity null checks also remove destroyed modules. The return value is the count
             // removed.
-            int before = cams.RemoveAll(c => c == null || c.part == null || c.vessel == null);
+            int removed = cams.RemoveAll(c => c == null || c.part == null || c.vessel == null);
 
             int restored = 0;
             List<Vessel> loaded = FlightGlobals.VesselsLoaded;
@@ -150,9 +150,9 @@ namespace RealCam
             if (handler != null && (handler.vessel == null || !handler.vessel.loaded))
                 MuMechModuleHullCamera.sCurrentHandler = null;
 
-            if (restored > 0 || before > 0)
+            if (restored > 0 || removed > 0)
                 Debug.Log("[RealCam] Hullcam guard: camera list fixed (+" + restored
-                    + " / -" + before + ", now " + cams.Count + ")");
+                    + " / -" + removed + ", now " + cams.Count + ")");
         }
     }
 }

@@ -52,10 +52,10 @@ namespace RealCam
 
         static bool EdgeOk(Vector2 uv, float k, float theta, float sigma, bool barrel)
         {
-            Vector2 c2 = new Vector2(0.5f, 0.5f);
-            Vector2 coord = (uv - c2) * k + c2;
-            Vector2 c = coord - c2;
-            float r = c.magnitude;
+            Vector2 centre = new Vector2(0.5f, 0.5f);
+            Vector2 coord = (uv - centre) * k + centre;
+            Vector2 offset = coord - centre;
+            float r = offset.magnitude;
             // The centre does not move, and skipping it avoids dividing by zero.
             if (r < 1e-6f)
                 return true;
@@ -75,7 +75,7 @@ namespace RealCam
                 ratio = 1f / r * (1f / theta) * Mathf.Atan(r * sigma);
             }
 
-            Vector2 d = coord + c * (ratio - 1f);
+            Vector2 d = coord + offset * (ratio - 1f);
             // A small tolerance lets points just past the border count as inside.
             return d.x >= -Tolerance && d.x <= 1f + Tolerance
                 && d.y >= -Tolerance && d.y <= 1f + Tolerance;

@@ -98,10 +98,10 @@ namespace RealCam
             if (file == null) return;
             foreach (var n in file.GetNodes("BINDING"))
             {
-                string key = null, l = null, k = null;
-                n.TryGetValue("key", ref key); n.TryGetValue("lens", ref l); n.TryGetValue("look", ref k);
+                string key = null, lens = null, look = null;
+                n.TryGetValue("key", ref key); n.TryGetValue("lens", ref lens); n.TryGetValue("look", ref look);
                 // Bindings without a key are skipped. The lens or look may stay null.
-                if (key != null) bindings[key] = (l, k);
+                if (key != null) bindings[key] = (lens, look);
             }
         }
 

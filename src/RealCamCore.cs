@@ -360,25 +360,25 @@ namespace RealCam
             var types = Library.CameraTypes.Skip(1).ToArray();
             if (types.Length > 0)
             {
-                // -1 when no type matches, so nothing is shown selected. The tpick >= 0 guard
+                // -1 when no type matches, so nothing is shown selected. The typePick >= 0 guard
                 // below ignores that case.
-                int tsel = System.Array.FindIndex(types,
+                int typeSel = System.Array.FindIndex(types,
                     t => t.LensName == Lens.Name && t.LookName == Look.Name);
-                int tpick = GUILayout.SelectionGrid(tsel, types.Select(t => t.Name).ToArray(), 2);
-                if (tpick != tsel && tpick >= 0) ApplyType(types[tpick]);
+                int typePick = GUILayout.SelectionGrid(typeSel, types.Select(t => t.Name).ToArray(), 2);
+                if (typePick != typeSel && typePick >= 0) ApplyType(types[typePick]);
             }
 
             GUILayout.Label("Lens");
             string[] lensNames = Library.Lenses.Select(l => l.Name).ToArray();
-            int lsel = System.Array.IndexOf(lensNames, Lens.Name);
-            int lpick = GUILayout.SelectionGrid(lsel, lensNames, 2);
-            if (lpick != lsel && lpick >= 0) SelectLens(Library.Lenses[lpick], true);
+            int lensSel = System.Array.IndexOf(lensNames, Lens.Name);
+            int lensPick = GUILayout.SelectionGrid(lensSel, lensNames, 2);
+            if (lensPick != lensSel && lensPick >= 0) SelectLens(Library.Lenses[lensPick], true);
 
             GUILayout.Label("Look");
             string[] lookNames = Library.Looks.Select(l => l.Name).ToArray();
-            int ksel = System.Array.IndexOf(lookNames, Look.Name);
-            int kpick = GUILayout.SelectionGrid(ksel, lookNames, 2);
-            if (kpick != ksel && kpick >= 0) SelectLook(Library.Looks[kpick], true);
+            int lookSel = System.Array.IndexOf(lookNames, Look.Name);
+            int lookPick = GUILayout.SelectionGrid(lookSel, lookNames, 2);
+            if (lookPick != lookSel && lookPick >= 0) SelectLook(Library.Looks[lookPick], true);
 
             GUILayout.Space(6f);
             GUILayout.Label("Tweak lens (applies live)");
