@@ -35,15 +35,15 @@ namespace RealCam
             // The built-in neutral entry goes first, and config entries with its name are filtered
             // out, so it always stays at index 0 and can't be overridden. A config node with no
             // name also ends up with this name and is dropped.
-            Lenses = Dedupe(new[] { new Lens { Name = "None", Neutral = true } }
+            Lenses = Dedupe(new[] { new Lens { Name = Lens.NoneName, Neutral = true } }
                 .Concat(Nodes("REALCAM_LENS").Select(Lens.FromNode)
-                                             .Where(l => l.Name != "None")), l => l.Name);
-            Looks = Dedupe(new[] { new Look { Name = "Default", Neutral = true } }
+                                             .Where(l => l.Name != Lens.NoneName)), l => l.Name);
+            Looks = Dedupe(new[] { new Look { Name = Look.DefaultName, Neutral = true } }
                 .Concat(Nodes("REALCAM_LOOK").Select(Look.FromNode)
-                                             .Where(l => l.Name != "Default")), l => l.Name);
-            CameraTypes = Dedupe(new[] { new CameraType("Manual", "None", "Default") }
+                                             .Where(l => l.Name != Look.DefaultName)), l => l.Name);
+            CameraTypes = Dedupe(new[] { new CameraType(CameraType.ManualName, Lens.NoneName, Look.DefaultName) }
                 .Concat(Nodes("REALCAM_CAMERA").Select(CameraType.FromNode)
-                                               .Where(t => t.Name != "Manual")), t => t.Name);
+                                               .Where(t => t.Name != CameraType.ManualName)), t => t.Name);
 
             LoadBindings();
         }
@@ -155,7 +155,7 @@ namespace RealCam
         /// The neutral names, Manual, and "Custom" (which Assign(Lens, Look) ignores) can never be
         /// used for a saved camera.
         /// </summary>
-        readonly static string[] ReservedNames = { "None", "Default", "Manual", "Custom" };
+        readonly static string[] ReservedNames = { Lens.NoneName, Look.DefaultName, CameraType.ManualName, "Custom" };
 
         static string SafeName(string raw)
         {
